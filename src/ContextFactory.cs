@@ -4,7 +4,6 @@ using Kingdee.BOS.Util;
 using Kingdee.BOS.MC.ServiceFacade.KDServiceClient;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Resource;
-using Kingdee.BOS.FileServer.Core.Service;
 using Kingdee.BOS.App.Core.Configuration;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Orm.DataEntity;

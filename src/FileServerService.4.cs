@@ -460,6 +460,19 @@ WHERE FFileStorage <> '0' AND FFileStorage IS NOT NULL AND FAttachment IS NOT NU
             return result;
         }
 
+        private bool TryCheckFileNameIsValid(Context ctx, string fileName, out string message)
+        {
+            message = string.Empty;
+            string illegalChar = this.GetFileNameIllegalChar(ctx);
+            // A name holding any of the illegal characters is refused, and the message names them.
+            if (fileName.IndexOfAny(illegalChar.ToCharArray()) >= 0)
+            {
+                message = string.Format(ResManager.LoadKDString("文件名不能包含下列字符：{0}", "FileNameIllegalChar", SubSystemType.FILESERVER), illegalChar);
+                return false;
+            }
+            return true;
+        }
+
         private string GetFileNameIllegalChar(Context ctx)
         {
             string defaultValue = "\\/:*?\"<>|;";

@@ -199,7 +199,7 @@ WHERE A.FBILLTYPE=@FBILLTYPE AND A.FINTERID=@FINTERID";
                     downloadArgs.Remove("IgnoreSameSession");
                 }
 
-                var proxy = new KDServiceClient.FileServerCacheServiceProxy();
+                var proxy = new Kingdee.BOS.MC.ServiceFacade.KDServiceClient.FileServerCacheServiceProxy();
                 proxy.HostURL = KDConfiguration.Current.ManagementSiteUrl;
                 var key = proxy.SetFileTokenData(downloadArgs, ExpTime, MaxTimes, ignoreSameSession);
                 // The returned URL is relative; callers that need an absolute address prefix it

@@ -1,27 +1,17 @@
 using System.Collections.Concurrent;
 using Kingdee.BOS;
-using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Core.Objects.FileService;
 using Kingdee.BOS.FileServer.Core;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Core.DependencyManager;
-using Kingdee.BOS.Consts;
-using Kingdee.BOS.Orm.Metadata.FormElement;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.Login.Params;
 using Kingdee.BOS.Resource;
-using Kingdee.BOS.BusinessEntity.DebugTool;
 using Kingdee.BOS.FileServer.Core.Object;
 using Kingdee.BOS.Core.FileServer;
 using Kingdee.BOS.Contracts.FileServer;
-using Kingdee.BOS.Util.WebInfomation;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.ConfigurationCenter;
-using Kingdee.BOS.Core.SqlBuilder;
-using Kingdee.BOS.Core.Metadata.ElectronicSignature;
-using Kingdee.BOS.Core.FileServer.Const;
 
 namespace Kingdee.BOS.FileServer.App.Core
 {

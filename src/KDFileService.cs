@@ -6,14 +6,11 @@ using System.IO;
 using System.Linq;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Orm;
-using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;
 using System.Transactions;
-using Kingdee.BOS.ConfigurationCenter;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Objects.FileService;
-using Kingdee.BOS.Orm.Param.DynamicForms;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.FileServer.Core.Object;
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using Kingdee.BOS.ConfigurationCenter;
 using Kingdee.BOS.Contracts.FileServer;
 using Kingdee.BOS.FileServer.Core;
 using Kingdee.BOS.FileServer.Core.Object;
@@ -12,14 +11,9 @@ using Kingdee.BOS.FileServer.Core.Utils;
 using Kingdee.BOS.Log;
 using Kingdee.BOS;
 using System.Linq;
-using Kingdee.BOS.Core.LicenseControl;
-using Kingdee.BOS.App.Core.Global;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.BOS.Core.Metadata.ConvertElement.ServiceArgs;
-using Kingdee.BOS.Core.Const;
 using System.Collections.Concurrent;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Orm.Param.DynamicForms;
 
 namespace Kingdee.BOS.FileServer.App.Core
 {
