@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using Kingdee.BOS;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.FileServer.App.Core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FileServer.Tests
+{
+    /// <summary>The data center dc01 of the stand-in management center, and direct SQL for test rows.</summary>
+    public static class Db
+    {
+        public const string Id = "dc01";
+        public static Context Ctx => ContextFactory.GetContext(Id);
+
+        public static int Exec(string sql, params SqlParam[] ps) => DBUtils.Execute(Ctx, sql, ps);
+
+        public static T Scalar<T>(string sql, params SqlParam[] ps) => DBUtils.ExecuteScalar(Ctx, sql, default(T), ps);
+
+        public static void Clear(params string[] tables)
+        {
+            foreach (var table in tables) Exec("DELETE FROM " + table);
+        }
+
+        public static void AddDir(int id, string path, string tenantDir, bool isDefault) =>
+            Exec($"INSERT INTO T_BAS_FILESERVERDIRINFO VALUES ({id}, '{path}', '{tenantDir}', '{(isDefault ? 1 : 0)}')");
+
+        public static void AddFile(string id, int storage = 0, int server = 0, string location = "a/b.txt", string name = "b.txt") =>
+            Exec("INSERT INTO T_BAS_FILESERVERFILEINFO(FFILEID, FFILENAME, FLOCATIONPATH, FFILESTORAGE, FFILESERVERID, FCREATEDATE) VALUES (@ID, @N, @L, @S, @F, NOW())",
+                new SqlParam("@ID", KDDbType.String, id), new SqlParam("@N", KDDbType.String, name), new SqlParam("@L", KDDbType.String, location),
+                new SqlParam("@S", KDDbType.Int32, storage), new SqlParam("@F", KDDbType.Int32, server));
+
+        public static void AddAttachment(int id, string fileId, string storage = "0", string billType = "BD_Test", string interId = "1",
+            string entryKey = " ", string entryInterId = "", byte[] content = null, string thumbnailId = null, string name = "b.txt") =>
+            Exec("INSERT INTO T_BAS_ATTACHMENT(FID, FFILEID, FFILESTORAGE, FBILLTYPE, FINTERID, FENTRYKEY, FENTRYINTERID, FATTACHMENT, FTHUMBNAILID, FATTACHMENTNAME, FEXTNAME) " +
+                 "VALUES (@ID, @FILE, @S, @B, @I, @EK, @EI, @C, @T, @N, @X)",
+                new SqlParam("@ID", KDDbType.Int32, id), new SqlParam("@FILE", KDDbType.String, fileId), new SqlParam("@S", KDDbType.String, storage),
+                new SqlParam("@B", KDDbType.String, billType), new SqlParam("@I", KDDbType.String, interId), new SqlParam("@EK", KDDbType.String, entryKey),
+                new SqlParam("@EI", KDDbType.String, entryInterId), new SqlParam("@C", KDDbType.Binary, content), new SqlParam("@T", KDDbType.String, thumbnailId),
+                new SqlParam("@N", KDDbType.String, name), new SqlParam("@X", KDDbType.String, Path.GetExtension(name)));
+    }
+
+    /// <summary>Captures what is written to standard error, where the log goes.</summary>
+    public sealed class LogCapture : IDisposable
+    {
+        private readonly TextWriter _old = Console.Error;
+        private readonly StringWriter _writer = new StringWriter();
+        public LogCapture() { Console.SetError(_writer); }
+        public string Text => _writer.ToString();
+        public void Dispose() { Console.SetError(_old); }
+    }
+}
