@@ -1,8 +1,10 @@
--- The stand-in's own part of the data center: the comparison of a char(1) flag with an integer
--- that the host's databases make implicitly, the form definitions its ORM reads, and the
--- platform parameters.
+-- The stand-in's own part of the data center: the comparisons the host's databases convert
+-- implicitly (a char(1) flag with an integer, an integer key with the text ids of a varchar
+-- table parameter), the form definitions its ORM reads, and the platform parameters.
 CREATE FUNCTION STUB_CHAR_EQ_INT(CHARACTER, INTEGER) RETURNS BOOLEAN AS 'SELECT $1::TEXT = $2::TEXT' LANGUAGE SQL IMMUTABLE;
 CREATE OPERATOR = (LEFTARG = CHARACTER, RIGHTARG = INTEGER, FUNCTION = STUB_CHAR_EQ_INT);
+CREATE FUNCTION STUB_INT_EQ_TEXT(INTEGER, TEXT) RETURNS BOOLEAN AS 'SELECT $1::TEXT = $2' LANGUAGE SQL IMMUTABLE;
+CREATE OPERATOR = (LEFTARG = INTEGER, RIGHTARG = TEXT, FUNCTION = STUB_INT_EQ_TEXT);
 
 CREATE TABLE T_STUB_FORMMETADATA (FID VARCHAR(100) PRIMARY KEY, FXML TEXT);
 CREATE TABLE T_STUB_SYSPARAM (FFORMID VARCHAR(100) PRIMARY KEY, FJSON TEXT);
