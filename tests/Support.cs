@@ -42,6 +42,21 @@ namespace FileServer.Tests
                 new SqlParam("@N", KDDbType.String, name), new SqlParam("@X", KDDbType.String, Path.GetExtension(name)));
     }
 
+    /// <summary>The platform parameters (BOS_PlatformConfig) of the stand-in: reset, or merged with a JSON patch.</summary>
+    public static class PlatformParams
+    {
+        private static string _default;
+
+        public static void Reset()
+        {
+            if (_default == null) _default = Db.Scalar<string>("SELECT FJSON FROM T_STUB_SYSPARAM WHERE FFORMID = 'BOS_PlatformConfig'");
+            Db.Exec("UPDATE T_STUB_SYSPARAM SET FJSON = @J WHERE FFORMID = 'BOS_PlatformConfig'", new SqlParam("@J", KDDbType.String, _default));
+        }
+
+        public static void Set(string jsonPatch) =>
+            Db.Exec("UPDATE T_STUB_SYSPARAM SET FJSON = (FJSON::JSONB || @P::JSONB)::TEXT WHERE FFORMID = 'BOS_PlatformConfig'", new SqlParam("@P", KDDbType.String, jsonPatch));
+    }
+
     /// <summary>Captures what is written to standard error, where the log goes.</summary>
     public sealed class LogCapture : IDisposable
     {
