@@ -7,13 +7,36 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace FileServer.Tests
 {
+    internal static class MonoHost
+    {
+        /// <summary>
+        /// Under Mono, once System.Web has started, WebRequest reads its prefix list through the web
+        /// configuration, which fails outside a hosted site; read it first, as a hosted site has.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void ReadWebRequestConfiguration() => System.Net.WebRequest.Create("http://127.0.0.1/");
+    }
+
     /// <summary>The data center dc01 of the stand-in management center, and direct SQL for test rows.</summary>
     public static class Db
     {
         public const string Id = "dc01";
         public static Context Ctx => ContextFactory.GetContext(Id);
+
+        /// <summary>A context of its own for the data center, for a test that changes the client's details.</summary>
+        public static Context NewContext(string dbId, ClientType client = ClientType.Html)
+        {
+            var shared = ContextFactory.GetContext(dbId);
+            return new Context { DBId = shared.DBId, TenantId = shared.TenantId, ConnectionString = shared.ConnectionString, ClientType = client, UserToken = "user-token" };
+        }
 
         public static int Exec(string sql, params SqlParam[] ps) => DBUtils.Execute(Ctx, sql, ps);
 

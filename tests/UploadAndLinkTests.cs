@@ -34,12 +34,6 @@ namespace FileServer.Tests
 
         public void Dispose() { PlatformParams.Reset(); }
 
-        private static Context NewContext(string dbId, ClientType client = ClientType.Html)
-        {
-            var shared = ContextFactory.GetContext(dbId);
-            return new Context { DBId = shared.DBId, TenantId = shared.TenantId, ConnectionString = shared.ConnectionString, ClientType = client, UserToken = "user-token" };
-        }
-
         [Fact]
         public void UploadNamesAreCheckedInOrder()
         {
@@ -217,7 +211,7 @@ namespace FileServer.Tests
         [Fact]
         public void SiteUrlIsTheConfiguredOneOrBuiltFromTheRequestOrCached()
         {
-            var ctx = NewContext("dc02");
+            var ctx = Db.NewContext("dc02");
             Assert.Throws<KDException>(() => _service.GetAppSiteOuterNetUrl(ctx, null));
             Assert.Equal("http://site.test/", _service.GetAppSiteOuterNetUrl(ctx, new HttpRequest("", "http://site.test:80/page.aspx", "")));
             Assert.Equal("http://site.test/", _service.GetAppSiteOuterNetUrl(ctx, null));
@@ -230,10 +224,10 @@ namespace FileServer.Tests
         [Fact]
         public void PictureTypesFollowTheClientsList()
         {
-            Assert.True(_service.IsPicAttachment(NewContext("dc01"), ".WEBP"));
-            Assert.False(_service.IsPicAttachment(NewContext("dc01", ClientType.Windows), ".webp"));
-            Assert.True(_service.IsPicAttachment(NewContext("dc01", ClientType.Silverlight), ".jpg"));
-            Assert.False(_service.IsPicAttachment(NewContext("dc01"), "jpg"));
+            Assert.True(_service.IsPicAttachment(Db.NewContext("dc01"), ".WEBP"));
+            Assert.False(_service.IsPicAttachment(Db.NewContext("dc01", ClientType.Windows), ".webp"));
+            Assert.True(_service.IsPicAttachment(Db.NewContext("dc01", ClientType.Silverlight), ".jpg"));
+            Assert.False(_service.IsPicAttachment(Db.NewContext("dc01"), "jpg"));
         }
     }
 }
