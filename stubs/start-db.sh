@@ -6,9 +6,11 @@
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 PORT=55432
-DATA="$ROOT/.pgdata"
 BIN="$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)"
 as_postgres() { if [ "$(id -un)" = postgres ]; then "$@"; else runuser -u postgres -- "$@"; fi; }
+# The scratch folder lives in the checkout, unless the postgres user can't reach the checkout.
+DATA="$ROOT/.pgdata"
+as_postgres test -x "$ROOT" || DATA="/tmp/backend-pgdata-$(echo "$ROOT" | md5sum | cut -c1-8)"
 mkdir -p "$DATA"
 [ "$(id -un)" = postgres ] || chown postgres:postgres "$DATA"
 chmod 700 "$DATA"
