@@ -423,7 +423,7 @@ WHERE FFILESTORAGE IN ({0})", string.Join(",", awsConfigIdList));
             }
             else
             {
-                updateAttachSql = string.Format("UPDATE T_BAS_ATTACHMENT SET FFILESTORAGE = 1 WHERE EXISTS {0}", StringUtils.GetSqlWithCardinality(kFiles.Count, "@FFileId"));
+                updateAttachSql = string.Format("UPDATE T_BAS_ATTACHMENT SET FFILESTORAGE = 1 WHERE FFILEID IN {0}", StringUtils.GetSqlWithCardinality(kFiles.Count, "@FFileId"));
                 paramList.Add(new SqlParam("@FFileId", KDDbType.udt_varchartable, kFiles.Select(a => a.ID).ToArray()));
             }
 

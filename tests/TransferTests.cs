@@ -321,6 +321,12 @@ INSERT INTO T_META_FORMENUMITEM_L SELECT FENUMID, 2052, 'caption ' || FVALUE FRO
             Assert.Equal(2L, Db.Scalar<long>("SELECT COUNT(1) FROM T_BAS_ATTACHMENT WHERE FFILESTORAGE = '1'"));
             Assert.Equal(2L, Db.Scalar<long>("SELECT COUNT(1) FROM T_BAS_FILESERVERFILEINFO WHERE FFILESTORAGE = 0 AND FFILESERVERID = 4 AND FFILESERVERDIRID = 2 AND FLOCATIONPATH LIKE 'fs/%'"));
             Assert.Equal("6", Db.Scalar<string>("SELECT FFILESTORAGE FROM T_BAS_ATTACHMENT WHERE FID = 3"));
+
+            var many = Enumerable.Range(0, 21).Select(i => new Kingdee.BOS.FileServer.KDFile { ID = "m" + i, FileServerDirId = "2", FileServerId = 4 }).ToList();
+            foreach (var f in many) { Db.AddFile(f.ID, storage: 5); Db.AddAttachment(100 + many.IndexOf(f), f.ID, storage: "5"); }
+            KDFileService.UpdateMappingInfo(Db.Ctx, many);
+            Assert.Equal(23L, Db.Scalar<long>("SELECT COUNT(1) FROM T_BAS_ATTACHMENT WHERE FFILESTORAGE = '1'"));
+            Assert.Equal("6", Db.Scalar<string>("SELECT FFILESTORAGE FROM T_BAS_ATTACHMENT WHERE FID = 3"));
         }
     }
 }
