@@ -22,7 +22,7 @@ namespace Kingdee.BOS
 
     public class ClientInfo { public string BrowserType { get; set; } }
 
-    public class TimeZoneInfoStub { public TimeSpan UtcOffset { get; set; } }
+    public class KDTimeZone { public TimeSpan UtcOffset { get; set; } }
 
     /// <summary>A data center's context as the management center hands it out.</summary>
     public class Context
@@ -41,7 +41,7 @@ namespace Kingdee.BOS
         public ClientType ClientType { get; set; } = ClientType.Html;
         public ClientInfo ClientInfo { get; set; } = new ClientInfo();
         public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
-        public TimeZoneInfoStub CurrentUserTimeZone { get; set; } = new TimeZoneInfoStub { UtcOffset = TimeSpan.FromHours(8) };
+        public KDTimeZone CurrentUserTimeZone { get; set; } = new KDTimeZone { UtcOffset = TimeSpan.FromHours(8) };
         [Newtonsoft.Json.JsonIgnore]
         public string ConnectionString { get; set; }
         public string GetAreaCacheKey() { return DBId; }

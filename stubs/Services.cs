@@ -180,7 +180,7 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceClient
     {
         public string HostURL { get; set; }
 
-        public JObject ManagementData
+        internal JObject ManagementData
         {
             get
             {

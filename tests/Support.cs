@@ -15,14 +15,22 @@ namespace System.Runtime.CompilerServices
 
 namespace FileServer.Tests
 {
-    internal static class MonoHost
+    /// <summary>The test process set up as the host would be.</summary>
+    internal static class HostSetup
     {
         /// <summary>
         /// Under Mono, once System.Web has started, WebRequest reads its prefix list through the web
         /// configuration, which fails outside a hosted site; read it first, as a hosted site has.
         /// </summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void ReadWebRequestConfiguration() => System.Net.WebRequest.Create("http://127.0.0.1/");
+        internal static void Initialize()
+        {
+            System.Net.WebRequest.Create("http://127.0.0.1/");
+            // The short dates the transfer tool writes into its SQL are read by the database as
+            // month/day/year, so the host runs with the invariant culture whatever the machine's locale.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+        }
     }
 
     /// <summary>The data center dc01 of the stand-in management center, and direct SQL for test rows.</summary>
