@@ -330,9 +330,8 @@ namespace Kingdee.BOS.App.Core
 
         internal static object FromDb(object value, Type type)
         {
-            if (value == null || value == DBNull.Value) return type == typeof(bool) ? (object)false : null;
-            if (type == typeof(bool)) return value.ToString().Trim() == "1" || value.ToString().Equals("true", StringComparison.OrdinalIgnoreCase);
-            return value;
+            if (type == typeof(bool)) return Kingdee.BOS.Util.ObjectUtils.Object2Bool(value);
+            return value == DBNull.Value ? null : value;
         }
     }
 

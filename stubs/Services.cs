@@ -94,7 +94,10 @@ namespace Kingdee.BOS.App.Core
 
         public object GetParamter(Context ctx, long orgId, long acctBookId, string formId, string key) => Load(ctx, orgId, acctBookId, formId)?[key];
 
-        public string GetUploadWhiteList(Context ctx) => ObjectUtils.GetString(GetParamter(ctx, 0, 0, "BOS_PlatformConfig", "UploadWhiteList"));
+        public string GetUploadWhiteList(Context ctx) => ObjectUtils.GetString(PlatformParameter(ctx, "UploadWhiteList"));
+
+        /// <summary>One key of the platform parameters (BOS_PlatformConfig).</summary>
+        internal static object PlatformParameter(Context ctx, string key) => new SystemParameterService().GetParamter(ctx, 0, 0, "BOS_PlatformConfig", key);
 
         private static DynamicObject ToDynamicObject(JObject json, string typeName) => ToDynamicObject(json, TypeOf(new[] { json }, typeName));
 
@@ -166,7 +169,7 @@ namespace Kingdee.BOS.App.Core.Configuration
     {
         public int GetFlowStorageRemindDays(Context ctx) => Get(ctx, "FlowStorageRemindDays");
         public int GetFlowStorageLimitedSpeed(Context ctx) => Get(ctx, "FlowStorageLimitedSpeed");
-        private static int Get(Context ctx, string key) => ObjectUtils.Object2Int(new SystemParameterService().GetParamter(ctx, 0, 0, "BOS_PlatformConfig", key), 0);
+        private static int Get(Context ctx, string key) => ObjectUtils.Object2Int(SystemParameterService.PlatformParameter(ctx, key), 0);
     }
 }
 

@@ -204,7 +204,7 @@ namespace Kingdee.BOS.Contracts.OSS
     public class OSLogService : IOSLogService
     {
         public bool IsOpen(Context ctx, OSSEnum.LogType logType, int behaviorType) =>
-            ObjectUtils.Object2Bool(new App.Core.SystemParameterService().GetParamter(ctx, 0, 0, "BOS_PlatformConfig", "IsOpenUserBehaviorLog"));
+            ObjectUtils.Object2Bool(App.Core.SystemParameterService.PlatformParameter(ctx, "IsOpenUserBehaviorLog"));
 
         public void Put(Context ctx, UserBehaviorLog log) =>
             Log.Logger.Info("BOS-UserBehaviorLog", $"DBId:{log.DBID} {log.OperateType} page {log.PageId} user {log.ErpUserName} version {log.ProductVersion}");
