@@ -95,7 +95,7 @@ namespace Kingdee.BOS.App.Data
         public KDTransactionScope(TransactionScopeOption option)
         {
             var outer = Open.LastOrDefault();
-            _owner = option == TransactionScopeOption.Required && outer != null ? outer._owner : null;
+            _owner = option == TransactionScopeOption.Required && outer != null ? outer._owner ?? outer : null;
             if (_owner == null) _connections = new Dictionary<string, Tuple<NpgsqlConnection, NpgsqlTransaction>>();
             Open.Add(this);
         }
