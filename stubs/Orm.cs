@@ -59,7 +59,13 @@ namespace Kingdee.BOS.Orm.DataEntity
 
         public object this[string name]
         {
-            get => _values.TryGetValue(name, out var v) ? v : null;
+            get
+            {
+                if (_values.TryGetValue(name, out var v)) return v;
+                // A declared property that was never set reads as its type's default value.
+                var type = DynamicObjectType.Properties[name]?.PropertyType;
+                return type != null && type.IsValueType ? Activator.CreateInstance(type) : null;
+            }
             set => _values[name] = value;
         }
 
