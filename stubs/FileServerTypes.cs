@@ -102,7 +102,16 @@ namespace Kingdee.BOS.FileServer.Core.Utils
     public static class DocumentTypeHelper
     {
         /// <summary>Office documents are previewed as PDF; other files keep their own extension.</summary>
-        public static string GetPreviewFileExtension(string suffix) => "pdf";
+        public static string GetPreviewFileExtension(string suffix)
+        {
+            var extension = (suffix ?? string.Empty).Trim().TrimStart('.');
+            return OfficeExtensions.Contains(extension) ? "pdf" : extension;
+        }
+
+        private static readonly HashSet<string> OfficeExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "doc", "docx", "xls", "xlsx", "ppt", "pptx", "rtf", "wps", "odt", "ods", "odp", "txt"
+        };
     }
 }
 
