@@ -59,7 +59,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         public string GetFormId() => FormId;
         public void ShowMessage(string message, MessageBoxType type) => Messages.Add(message);
-        public void ShowErrMessage(string message, string title) => ErrorMessages.Add(title);
+        public void ShowErrMessage(string message, string title) => ErrorMessages.Add(message);
         public void ShowForm(DynamicFormShowParameter parameter) => ShownForms.Add(parameter);
         public void AddAction(string actionName, object value) => Actions.Add(new KeyValuePair<string, object>(actionName, value));
         public void SendDynamicFormAction(IDynamicFormView view) => SentActions++;
