@@ -454,9 +454,9 @@ $@"/*dialect*/MERGE INTO {attaCountFields[0].TableName} A
         }
         private string GetAwsStorageDir(Context ctx, int connConfig, List<string> dirs)
         {
-            // Paths that are null or a single space are excluded.
+            // Paths that are null, a single space or without a folder are excluded.
             var sql = @"/*dialect*/SELECT TOP 1 FLOCATIONPATH FROM T_BAS_FILESERVERFILEINFO 
-WHERE FFILESTORAGE = @FFILESTORAGE AND FLOCATIONPATH <> ' ' AND FLOCATIONPATH IS NOT NULL ";
+WHERE FFILESTORAGE = @FFILESTORAGE AND FLOCATIONPATH <> ' ' AND FLOCATIONPATH IS NOT NULL AND FLOCATIONPATH LIKE '%/%' ";
             if (dirs.Count > 0)
             {
                 var builder = new StringBuilder();
@@ -488,7 +488,7 @@ WHERE FFILESTORAGE = @FFILESTORAGE AND FLOCATIONPATH <> ' ' AND FLOCATIONPATH IS
             if (tmpPath.IsNullOrEmptyOrWhiteSpace()) return string.Empty;
             var splitPath = tmpPath.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries);
             // A path with fewer than two segments has no folder part, and an empty return ends the
-            // caller's loop. For example, "docs/a/x.pdf" gives "docs", while "x.pdf" gives empty.
+            // caller's loop. For example, "docs/a/x.pdf" gives "docs", while "/x.pdf" gives empty.
             if (splitPath.Length < 2) return string.Empty;
             return splitPath[0];
         }
