@@ -153,8 +153,12 @@ namespace FileServer.Tests
         public void AnIndexOutOfRangeEndsInTheErrorMessage()
         {
             _service.PreviewFile(Args(index: 3), new List<FilePreviewInfo> { new FilePreviewInfo(FilePreviewType.FileId, "5") });
-            Assert.Single(_view.ErrorMessages);
+            Assert.DoesNotContain(" at ", _view.ErrorMessages.Single());
             Assert.Empty(_view.Actions);
+            KDConfiguration.Current.StackTraceLevel = 100;
+            try { _service.PreviewFile(Args(index: 3), new List<FilePreviewInfo> { new FilePreviewInfo(FilePreviewType.FileId, "5") }); }
+            finally { KDConfiguration.Current.StackTraceLevel = 0; }
+            Assert.Contains("PreviewFile", _view.ErrorMessages[1]);
             _service.PreviewFile(Args(), new List<FilePreviewInfo> { new FilePreviewInfo(FilePreviewType.FileId, "") });
             Assert.Equal("附件预览失败，所选数据包为空。", _view.Messages.Single());
         }

@@ -43,6 +43,11 @@ namespace FileServer.Tests
             Assert.True(_service.SaveFileAddress(Db.Ctx, Address(1)));
             Assert.Equal(1L, Db.Scalar<long>("SELECT COUNT(1) FROM T_META_STORAGESERVICE WHERE FID = -111111"));
             Assert.Equal("0", Flag("T_META_STORAGESERVICE", -111111));
+
+            var added = new Kingdee.BOS.Orm.DataEntity.DynamicObject(address.DynamicObjectType) { ["FILESERVERHOST"] = "fs3.local", ["USED"] = true };
+            Assert.True(_service.SaveFileAddress(Db.Ctx, added));
+            Assert.Equal("1", Flag("T_BAS_FILESERVERINFO", 3));
+            Assert.Equal("0", Flag("T_BAS_FILESERVERINFO", 2));
         }
 
         [Fact]
@@ -69,6 +74,18 @@ namespace FileServer.Tests
             Assert.Equal("1", Flag("T_META_STORAGESERVICE", 5));
             Assert.Equal("1", Flag("T_BAS_FILESERVERINFO", 1));
             Assert.Null(Flag("T_META_STORAGESERVICE", -111111));
+        }
+
+        [Fact]
+        public void AFailingVersionUpdateLeavesTheFlagsOfDisableFileService()
+        {
+            var old = KDConfiguration.Current.ManagementSiteUrl;
+            KDConfiguration.Current.ManagementSiteUrl = "https://management.invalid/";
+            try { Assert.ThrowsAny<Exception>(() => _service.DisableFileService(Db.Ctx)); }
+            finally { KDConfiguration.Current.ManagementSiteUrl = old; }
+            Assert.Equal("1", Flag("T_META_STORAGESERVICE", 5));
+            Assert.Equal("1", Flag("T_BAS_FILESERVERINFO", 1));
+            Assert.Equal("0", Db.Scalar<string>("SELECT FENABLE FROM T_BAS_FILESERVERINFO WHERE FID = 1"));
         }
 
         [Fact]

@@ -86,6 +86,7 @@ INSERT INTO T_META_FORMENUMITEM_L SELECT FENUMID, 2052, 'caption ' || FVALUE FRO
         [Fact]
         public void CloudTopFoldersAreFoundUntilNothingNewTurnsUp()
         {
+            Db.AddFile("r", storage: 5, location: "root.txt");
             Db.AddFile("a", storage: 5, location: "docs/a/x.pdf");
             Db.AddFile("b", storage: 5, location: "docs/b.pdf");
             Db.AddFile("c", storage: 5, location: "img/c.png");
