@@ -62,15 +62,20 @@ namespace FileServer.Tests
             Assert.Equal("1", Flag("T_BAS_FILESERVERINFO", 2));
         }
 
+        private static void ThrowsWhileTheManagementCenterIsUnreachable(Action call)
+        {
+            var old = KDConfiguration.Current.ManagementSiteUrl;
+            KDConfiguration.Current.ManagementSiteUrl = "https://management.invalid/";
+            try { Assert.ThrowsAny<Exception>(call); }
+            finally { KDConfiguration.Current.ManagementSiteUrl = old; }
+        }
+
         [Fact]
         public void AFailingVersionUpdateRollsTheSaveBack()
         {
             var address = Address(2);
             address["ENABLE"] = false;
-            var old = KDConfiguration.Current.ManagementSiteUrl;
-            KDConfiguration.Current.ManagementSiteUrl = "https://management.invalid/";
-            try { Assert.ThrowsAny<Exception>(() => _service.SaveFileAddress(Db.Ctx, address)); }
-            finally { KDConfiguration.Current.ManagementSiteUrl = old; }
+            ThrowsWhileTheManagementCenterIsUnreachable(() => _service.SaveFileAddress(Db.Ctx, address));
             Assert.Equal("1", Flag("T_META_STORAGESERVICE", 5));
             Assert.Equal("1", Flag("T_BAS_FILESERVERINFO", 1));
             Assert.Null(Flag("T_META_STORAGESERVICE", -111111));
@@ -79,10 +84,7 @@ namespace FileServer.Tests
         [Fact]
         public void AFailingVersionUpdateLeavesTheFlagsOfDisableFileService()
         {
-            var old = KDConfiguration.Current.ManagementSiteUrl;
-            KDConfiguration.Current.ManagementSiteUrl = "https://management.invalid/";
-            try { Assert.ThrowsAny<Exception>(() => _service.DisableFileService(Db.Ctx)); }
-            finally { KDConfiguration.Current.ManagementSiteUrl = old; }
+            ThrowsWhileTheManagementCenterIsUnreachable(() => _service.DisableFileService(Db.Ctx));
             Assert.Equal("1", Flag("T_META_STORAGESERVICE", 5));
             Assert.Equal("1", Flag("T_BAS_FILESERVERINFO", 1));
             Assert.Equal("0", Db.Scalar<string>("SELECT FENABLE FROM T_BAS_FILESERVERINFO WHERE FID = 1"));
