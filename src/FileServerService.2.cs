@@ -520,9 +520,9 @@ WHERE {1} AND NOT EXISTS ( SELECT FFileId FROM T_BAS_FileServerFileInfo B
             // date range. The dates are written into the SQL text in short date format, so they
             // depend on the current culture.
             string sql = string.Format(@"SELECT TOP {4} F.FFILEID, F.FFILENAME FROM T_BAS_FileServerFileInfo F 
-  WHERE FCREATEDATE BETWEEN CONVERT(DATETIME, '{0}') AND CONVERT(DATETIME, '{1}') AND ({2}) 
+  WHERE FCREATEDATE >= CONVERT(DATETIME, '{0}') AND FCREATEDATE < CONVERT(DATETIME, '{1}') AND ({2}) 
     AND NOT EXISTS (SELECT FFileId FROM T_BAS_Attachment A WHERE A.FFILEID = F.FFILEID) AND {3}",
-filterParams.DateStart.ToShortDateString(), filterParams.DateEnd.ToShortDateString(), storeTypeSql, excludeFileIdsSql, TransferSelectCount);
+filterParams.DateStart.ToShortDateString(), filterParams.DateEnd.AddDays(1).ToShortDateString(), storeTypeSql, excludeFileIdsSql, TransferSelectCount);
             using (IDataReader dr = DBUtils.ExecuteReader(ctx, sql, paramList))
             {
                 while (dr.Read())
@@ -669,9 +669,9 @@ WHERE FFILESTORAGE = @FFILESTORAGE AND FLOCATIONPATH <> ' ' AND FLOCATIONPATH IS
                 WhereFilterSql.AppendFormat("AND FFileStorage IN ({0}) ", BuildInParamNames("@FileStorage", selectedStores, paramList, KDDbType.AnsiString));
             }
 
-            // Both dates are inlined as short date strings. BETWEEN includes both ends, and dateTo
-            // is read as midnight at the start of that day.
-            WhereFilterSql.AppendFormat("AND FCreateTime BETWEEN CONVERT(DATETIME, '{0}') AND CONVERT(DATETIME, '{1}') ", dateFrom.ToShortDateString(), dateTo.ToShortDateString());
+            // Both dates are inlined as short date strings. The range runs up to the midnight after
+            // dateTo, so the whole of that day is included.
+            WhereFilterSql.AppendFormat("AND FCreateTime >= CONVERT(DATETIME, '{0}') AND FCreateTime < CONVERT(DATETIME, '{1}') ", dateFrom.ToShortDateString(), dateTo.AddDays(1).ToShortDateString());
             if (billTypes == null || !billTypes.Any())// 业务类型为空
             {
                 return WhereFilterSql.ToString();

@@ -116,6 +116,8 @@ INSERT INTO T_META_FORMENUMITEM_L SELECT FENUMID, 2052, 'caption ' || FVALUE FRO
             Assert.Equal(5, Matches(Filter(new[] { "0", "1", "3" }, 20)));
             Assert.Equal(6, Matches(Filter(new[] { "0", "1", "3" }, 26)));
             Assert.Equal(0, Matches(Tuple.Create(new[] { "0" }, From.AddDays(-10), From.AddDays(-5), (DynamicObjectCollection)null)));
+            Db.Exec("UPDATE T_BAS_ATTACHMENT SET FCREATETIME = '2026-12-01 10:00'");
+            Assert.Equal(3, Matches(Tuple.Create(new[] { "0" }, new DateTime(2026, 11, 30), new DateTime(2026, 12, 1), (DynamicObjectCollection)null)));
         }
 
         [Fact]
@@ -152,6 +154,10 @@ INSERT INTO T_META_FORMENUMITEM_L SELECT FENUMID, 2052, 'caption ' || FVALUE FRO
             var excluded = Enumerable.Range(0, 21).Select(i => "x" + i).Concat(new[] { "fa" }).ToList();
             Assert.Equal(new[] { "fb", "fc" }, _service.GetFileFieldTranList(Db.Ctx, "3", "7", filter, excluded).Keys.OrderBy(k => k));
             Assert.Empty(_service.GetFielFieldTransInfo(Db.Ctx, "3", "7", new FileTransferFilterParams { StoreTypes = new[] { "4" }, DateStart = From, DateEnd = To }));
+            Db.Exec("UPDATE T_BAS_FILESERVERFILEINFO SET FCREATEDATE = '2026-12-01 10:00'");
+            var lastDay = new FileTransferFilterParams { StoreTypes = new[] { "1", "3" }, DateStart = new DateTime(2026, 11, 30), DateEnd = new DateTime(2026, 12, 1) };
+            Assert.Equal(2, _service.GetFielFieldTransInfo(Db.Ctx, "3", "7", lastDay)["1"]);
+            Assert.Equal(3, _service.GetFileFieldTranList(Db.Ctx, "3", "7", lastDay, new List<string>()).Count);
         }
 
         [Fact]
