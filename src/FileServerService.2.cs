@@ -578,14 +578,16 @@ WHERE FFILESTORAGE = @FFILESTORAGE AND FLOCATIONPATH <> ' ' AND FLOCATIONPATH IS
             }
             // This strips the trailing " OR ", which is 4 characters, left after the last LIKE.
             locationSb.Remove(locationSb.Length - 4, 4);
-            // The case-sensitive collation clause is SQL Server syntax, so it is removed for other
-            // databases. There the prefix match follows the database's default case rules.
+            // The case-sensitive collation clause and TOP are SQL Server syntax, so for other
+            // databases the clause is removed and the statement is left to the usual translation.
+            // There the prefix match follows the database's default case rules.
             if (!DbQueryUtils.IsSqlServerDb(ctx))
             {
                 locationSb = locationSb.Replace(" COLLATE Chinese_PRC_CS_AS", string.Empty);
+                sql = sql.Replace("/*dialect*/", string.Empty);
             }
             // 排除已同步的文件
-            string excludeFileIdsSql = GetExcludeFileIdsSql(ctx, excludeFileIds, ref paramList, true);
+            string excludeFileIdsSql = GetExcludeFileIdsSql(ctx, excludeFileIds, ref paramList, DbQueryUtils.IsSqlServerDb(ctx));
             sql = string.Format("{0} AND ({1}) AND {2}", sql, locationSb, excludeFileIdsSql);
             using (IDataReader dr = DBUtils.ExecuteReader(ctx, sql, paramList))
             {

@@ -472,11 +472,11 @@ WHERE FFILESTORAGE = @FFILESTORAGE AND FLOCATIONPATH <> ' ' AND FLOCATIONPATH IS
             }
             var tmpPath = string.Empty;
             SqlParam sqlParam = new SqlParam("@FFILESTORAGE", KDDbType.Int32, connConfig);
-            // Other databases do not accept this collation name, so the clause is removed for
-            // them.
+            // Other databases accept neither this collation name nor TOP, so for them the clause is
+            // removed and the statement is left to the usual translation.
             if (!DbQueryUtils.IsSqlServerDb(ctx))
             {
-                sql = sql.Replace(" COLLATE Chinese_PRC_CS_AS", string.Empty);
+                sql = sql.Replace(" COLLATE Chinese_PRC_CS_AS", string.Empty).Replace("/*dialect*/", string.Empty);
             }
             using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sql, sqlParam))
             {
