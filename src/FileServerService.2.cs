@@ -547,13 +547,13 @@ filterParams.DateStart.ToShortDateString(), filterParams.DateEnd.AddDays(1).ToSh
         public List<string> GetAwsDirMoveTranList(Context ctx, int connConfig, FileTransferFilterParams filterParams, List<string> excludeFileIds)
         {
             List<string> ret = new List<string>();
-            // With no source directory there is nothing to move. A single source directory equal
-            // to the target is also a no-op.
+            // With no source directory there is nothing to move. Source directories that all equal
+            // the target are also a no-op.
             if (filterParams.SourceAwsDirs == null || filterParams.SourceAwsDirs.Length <= 0)
             {// 来源目录
                 return ret;
             }
-            if (filterParams.SourceAwsDirs.Length == 1 && filterParams.SourceAwsDirs[0].Equals(filterParams.TargetAwsDir))
+            if (filterParams.SourceAwsDirs.All(d => d.Equals(filterParams.TargetAwsDir)))
             {// 如果目标目录和来源目录相同
                 return ret;
             }

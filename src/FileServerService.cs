@@ -432,7 +432,7 @@ namespace Kingdee.BOS.FileServer.App.Core
                 }
 
                 // An empty or null fid creates a new plugin row; otherwise the existing row is
-                // updated.
+                // updated. A fid that matches no row saves nothing and returns false.
                 if (string.IsNullOrEmpty(fid)) // 新增
                 {
                     MetaDataService metaService = new MetaDataService();
@@ -455,6 +455,10 @@ namespace Kingdee.BOS.FileServer.App.Core
                     headEntityItem.FilterString = string.Format(" FID='{0}'", fid.Replace("'", "''"));
                     filter.Add(headEntityItem);
                     DynamicObject obj = viewService.Load(ctx, "BOS_CloudStoragePluginBill", null, filter).FirstOrDefault();
+                    if (obj == null)
+                    {
+                        return false;
+                    }
 
                     // On update, CLASSNAME is left as stored, and className is ignored.
                     obj["KERNELXML"] = configXml;
